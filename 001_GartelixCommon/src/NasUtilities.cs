@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Configuration;
 using System.Text.RegularExpressions;
 using System.Net.Sockets;
@@ -251,14 +252,14 @@ public class UserData
 
 public class NasInfoEventArgs : EventArgs
 {
-    private NASDetectionInformation mNasInfo;
+    private List<NASDetectionInformation> mNasInfo;
 
-    public NASDetectionInformation NasInfo
+    public List<NASDetectionInformation> NasInfo
     {
         get { return mNasInfo; }
     }
 
-    public NasInfoEventArgs(NASDetectionInformation info)
+    public NasInfoEventArgs(List<NASDetectionInformation> info)
     {
         mNasInfo = info;
     }

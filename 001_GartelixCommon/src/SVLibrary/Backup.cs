@@ -13,4 +13,20 @@ namespace SVLibrary
     /// context.
     /// </summary>
     public delegate void AsynchronousWorker(AsyncOperation asyncOp, params object[] obj);
+
+    public class AsyncProgressChangedEventArgs : ProgressChangedEventArgs
+    {
+        public AsyncProgressChangedEventArgs(int progressPercentage, object userState)
+            : base(progressPercentage, userState)
+        {
+        }
+    }
+
+    public class AsyncWorkCompletedEventArgs : AsyncCompletedEventArgs
+    {
+        public AsyncWorkCompletedEventArgs(System.Exception error, bool cancelled, object userState)
+            : base(error, cancelled, userState)
+        {
+        }
+    }
 }

@@ -1,5 +1,0 @@
-using System.Security.Permissions;
-
-namespace Gartelix.Common.Interop
-{
-}
