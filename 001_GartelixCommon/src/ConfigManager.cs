@@ -1104,8 +1104,8 @@ namespace Gartelix.Common
 
         public void SetAppServerStatus(ServerStatus status)
         {
-            // Works on a copy; the cases write the field back only after ResetExistingStatus has
-            // already rewritten it, so the copy still holds the old suffix when it is appended to.
+            // The copy only tells whether the status is already active; each case appends to the
+            // field as ResetExistingStatus left it.
             string svrstatus =mServer_Status;
 
             // Each non-Connected case appends " - <Status>" once and ignores repeats while that
@@ -1120,9 +1120,7 @@ namespace Gartelix.Common
                     {
                             ResetExistingStatus();
 
-                            // Appends to the value copied before the reset, so the stripped suffix
-                            // is still present in svrstatus at this point.
-                            svrstatus = svrstatus + " - " + ServerStatus.Disconnected.ToString();
+                            svrstatus = mServer_Status + " - " + ServerStatus.Disconnected.ToString();
                             mServer_Status = svrstatus;
                     }
                     break;
@@ -1131,7 +1129,7 @@ namespace Gartelix.Common
                     {
                             ResetExistingStatus();
 
-                            svrstatus = svrstatus + " - " + ServerStatus.Delayed.ToString();
+                            svrstatus = mServer_Status + " - " + ServerStatus.Delayed.ToString();
                             mServer_Status = svrstatus;
                     }
                     break;
@@ -1140,7 +1138,7 @@ namespace Gartelix.Common
                     {
                             ResetExistingStatus();
 
-                            svrstatus = svrstatus + " - " + ServerStatus.Resuming.ToString();
+                            svrstatus = mServer_Status + " - " + ServerStatus.Resuming.ToString();
                             mServer_Status = svrstatus;
                     }
                     break;
@@ -1149,7 +1147,7 @@ namespace Gartelix.Common
                     {
                             ResetExistingStatus();
 
-                            svrstatus = svrstatus + " - " + ServerStatus.Connecting.ToString();
+                            svrstatus = mServer_Status + " - " + ServerStatus.Connecting.ToString();
                             mServer_Status = svrstatus;
                     }
                     break;
@@ -1158,7 +1156,7 @@ namespace Gartelix.Common
                     {
                         ResetExistingStatus();
 
-                        svrstatus = svrstatus + " - " + ServerStatus.Maintenance.ToString();
+                        svrstatus = mServer_Status + " - " + ServerStatus.Maintenance.ToString();
                         mServer_Status = svrstatus;
                     }
                     break;
