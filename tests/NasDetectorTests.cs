@@ -121,5 +121,16 @@ namespace Gartelix.Tests
             detector.ContinuousDetection = true;
             Assert.Equal("Stopped", Detect(detector, true, true, out found));
         }
+
+        [Fact]
+        public void AFailedHelperCommandDoesNotBlockTheNext()
+        {
+            DalvetiaHipServAgentAdapter agent = new DalvetiaHipServAgentAdapter(@"\\.\pipe\none");
+            Assert.Throws<NullReferenceException>(() => agent.GetMappedDrives());
+            Thread next = new Thread(() => Assert.Throws<NullReferenceException>(() => agent.DisconnectDrives("127.0.0.1")));
+            next.IsBackground = true;
+            next.Start();
+            Assert.True(next.Join(5000));
+        }
     }
 }

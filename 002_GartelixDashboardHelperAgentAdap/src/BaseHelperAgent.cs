@@ -154,11 +154,12 @@ namespace Gartelix.Dashboard.HelperAgentAdapter
             }
 
             // The helper's first message must be exactly "ready". On any other reply Connected
-            // stays false, but the stream and handle stay open.
+            // stays false, and the stream and handle are closed.
             string txt = ReceiveMessage();
             if (String.Compare(txt, "ready") != 0)
             {
                 DBG.ERROR("Connect() - No ready.");
+                Disconnect();
                 return;
             }
 
@@ -168,6 +169,7 @@ namespace Gartelix.Dashboard.HelperAgentAdapter
 
         public void Disconnect()
         {
+            mConnected = false;
             try
             {
                 if (mPipeStream != null)

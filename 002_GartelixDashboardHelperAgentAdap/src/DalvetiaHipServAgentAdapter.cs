@@ -90,8 +90,8 @@ namespace Gartelix.Dashboard.HelperAgentAdapter
     }
 
     /// <summary>
-    /// Every call is serialized through a signal shared by all agents in the process, so only one
-    /// command is in flight at a time.
+    /// Every call but Abort is serialized through a signal shared by all agents in the process, so
+    /// only one command is in flight at a time; Abort is sent while one is.
     /// </summary>
     public interface IHipServAgentAdapter : IHelperAgent
     {
@@ -118,7 +118,7 @@ namespace Gartelix.Dashboard.HelperAgentAdapter
             private const string CMD_ABORT = "Abort";
         #endregion
 
-        private object syncLock = new object();
+        private static object syncLock = new object();
 
         #region Constructors
         public DalvetiaHipServAgentAdapter(string pipeName)
@@ -239,35 +239,41 @@ namespace Gartelix.Dashboard.HelperAgentAdapter
         public HelperAgentResult MapDrives(string ipAddress, string userName, string password)
         {
             // The lock makes waiting and resetting one step, so two threads cannot both pass the
-            // signal. Every path out of the method must call mre.Set(), or all later commands on
-            // any agent block forever.
+            // signal. The finally block sets it again on every path out of the method, exceptions
+            // included, or all later commands on any agent would block forever.
             lock (syncLock)
             {
                 mre.WaitOne();
                 mre.Reset();
             }
 
-            DBG.INFO("MapDrives - " + string.Format("{0} {1} {2} {3}", 
-                                CMD_MAP_DRIVES, 
-                                ipAddress, 
-                                userName,
-                                "****"));
+            try
+            {
+                DBG.INFO("MapDrives - " + string.Format("{0} {1} {2} {3}", 
+                                    CMD_MAP_DRIVES, 
+                                    ipAddress, 
+                                    userName,
+                                    "****"));
 
-            // Fields are joined with single spaces, so a value containing a space shifts the
-            // fields the helper sees.
-            string answer = GetMessageResponse(string.Format("{0} {1} {2} {3}", 
-                                CMD_MAP_DRIVES, 
-                                ipAddress, 
-                                userName,
-                                password));
+                // Fields are joined with single spaces, so a value containing a space shifts the
+                // fields the helper sees.
+                string answer = GetMessageResponse(string.Format("{0} {1} {2} {3}", 
+                                    CMD_MAP_DRIVES, 
+                                    ipAddress, 
+                                    userName,
+                                    password));
 
-            DBG.INFO("DalvetiaHipServAgentAdapter::MapDrives returns respond message " + answer);
+                DBG.INFO("DalvetiaHipServAgentAdapter::MapDrives returns respond message " + answer);
 
-            HelperAgentResult result = ParseAnswer(answer);
-            // The signal is released only after parsing, so the next command cannot start until
-            // this reply has been consumed.
-            mre.Set();
-            return result;
+                HelperAgentResult result = ParseAnswer(answer);
+                // The signal is released only after parsing, so the next command cannot start until
+                // this reply has been consumed.
+                return result;
+            }
+            finally
+            {
+                mre.Set();
+            }
         }
 
         public HelperAgentResult DisconnectDrives(string ipAddress)
@@ -278,19 +284,25 @@ namespace Gartelix.Dashboard.HelperAgentAdapter
                 mre.Reset();
             }
 
-            DBG.INFO("DisconnectDrives - " + string.Format("{0} {1} ",
-                                CMD_DISCONNECT_DRIVES,
-                                ipAddress));
+            try
+            {
+                DBG.INFO("DisconnectDrives - " + string.Format("{0} {1} ",
+                                    CMD_DISCONNECT_DRIVES,
+                                    ipAddress));
 
-            string answer = GetMessageResponse(string.Format("{0} {1}",
-                                CMD_DISCONNECT_DRIVES,
-                                ipAddress));
+                string answer = GetMessageResponse(string.Format("{0} {1}",
+                                    CMD_DISCONNECT_DRIVES,
+                                    ipAddress));
 
-            DBG.INFO("DalvetiaHipServAgentAdapter::DisconnectDrives returns respond message " + answer);
+                DBG.INFO("DalvetiaHipServAgentAdapter::DisconnectDrives returns respond message " + answer);
 
-            HelperAgentResult result = ParseAnswer(answer);
-            mre.Set();
-            return result;
+                HelperAgentResult result = ParseAnswer(answer);
+                return result;
+            }
+            finally
+            {
+                mre.Set();
+            }
         }
 
         public HelperAgentResult OpenWebUI(string hipservName, string userName, string password)
@@ -301,23 +313,29 @@ namespace Gartelix.Dashboard.HelperAgentAdapter
                 mre.Reset();
             }
 
-            DBG.INFO("OpenWebUI() - " + string.Format("{0} {1} {2} {3}",
-                                CMD_OPEN_WEB_UI,
-                                hipservName,
-                                userName,
-                                "*****"));
+            try
+            {
+                DBG.INFO("OpenWebUI() - " + string.Format("{0} {1} {2} {3}",
+                                    CMD_OPEN_WEB_UI,
+                                    hipservName,
+                                    userName,
+                                    "*****"));
 
-            string answer = GetMessageResponse(string.Format("{0} {1} {2} {3}",
-                                CMD_OPEN_WEB_UI,
-                                hipservName,
-                                userName,
-                                password));
+                string answer = GetMessageResponse(string.Format("{0} {1} {2} {3}",
+                                    CMD_OPEN_WEB_UI,
+                                    hipservName,
+                                    userName,
+                                    password));
 
-            DBG.INFO("DalvetiaHipServAgentAdapter::OpenWebUI returns respond message " + answer);
+                DBG.INFO("DalvetiaHipServAgentAdapter::OpenWebUI returns respond message " + answer);
 
-            HelperAgentResult result = ParseAnswer(answer);
-            mre.Set();
-            return result;
+                HelperAgentResult result = ParseAnswer(answer);
+                return result;
+            }
+            finally
+            {
+                mre.Set();
+            }
         }
 
         public HelperAgentResult OpenPreferences(string hipservName, string userName, string password)
@@ -328,25 +346,31 @@ namespace Gartelix.Dashboard.HelperAgentAdapter
                 mre.Reset();
             }
 
-            string maskedparams = string.Format("{0} {1} {2} {3}",
-                                CMD_OPEN_PREFERENCES,
-                                hipservName,
-                                userName,
-                                "*****");
+            try
+            {
+                string maskedparams = string.Format("{0} {1} {2} {3}",
+                                    CMD_OPEN_PREFERENCES,
+                                    hipservName,
+                                    userName,
+                                    "*****");
 
-            DBG.VERBOSE("OpenPreferences() - " + maskedparams);
+                DBG.VERBOSE("OpenPreferences() - " + maskedparams);
 
-            string answer = GetMessageResponse(string.Format("{0} {1} {2} {3}",
-                                CMD_OPEN_PREFERENCES,
-                                hipservName,
-                                userName,
-                                password));
+                string answer = GetMessageResponse(string.Format("{0} {1} {2} {3}",
+                                    CMD_OPEN_PREFERENCES,
+                                    hipservName,
+                                    userName,
+                                    password));
 
-            DBG.INFO("DalvetiaHipServAgentAdapter::OpenPreferences returns respond message " + answer);
+                DBG.INFO("DalvetiaHipServAgentAdapter::OpenPreferences returns respond message " + answer);
 
-            HelperAgentResult result = ParseAnswer(answer);
-            mre.Set();
-            return result;
+                HelperAgentResult result = ParseAnswer(answer);
+                return result;
+            }
+            finally
+            {
+                mre.Set();
+            }
         }
 
         public HelperAgentResult BrowseFolders(string hipservName, string userName, string password)
@@ -357,23 +381,29 @@ namespace Gartelix.Dashboard.HelperAgentAdapter
                 mre.Reset();
             }
 
-            DBG.INFO("BrowseFolders() - " + string.Format("{0} {1} {2} {3}",
-                                CMD_BROWSE_FOLDERS,
-                                hipservName,
-                                userName,
-                                "****"));
+            try
+            {
+                DBG.INFO("BrowseFolders() - " + string.Format("{0} {1} {2} {3}",
+                                    CMD_BROWSE_FOLDERS,
+                                    hipservName,
+                                    userName,
+                                    "****"));
 
-            string answer = GetMessageResponse(string.Format("{0} {1} {2} {3}",
-                                CMD_BROWSE_FOLDERS,
-                                hipservName,
-                                userName,
-                                password));
+                string answer = GetMessageResponse(string.Format("{0} {1} {2} {3}",
+                                    CMD_BROWSE_FOLDERS,
+                                    hipservName,
+                                    userName,
+                                    password));
 
-            DBG.INFO("DalvetiaHipServAgentAdapter::BrowseFolders returns respond message " + answer);
+                DBG.INFO("DalvetiaHipServAgentAdapter::BrowseFolders returns respond message " + answer);
 
-            HelperAgentResult result = ParseAnswer(answer);
-            mre.Set();
-            return result;
+                HelperAgentResult result = ParseAnswer(answer);
+                return result;
+            }
+            finally
+            {
+                mre.Set();
+            }
         }
 
         /// <summary>
@@ -388,46 +418,49 @@ namespace Gartelix.Dashboard.HelperAgentAdapter
                 mre.Reset();
             }
 
-            DBG.VERBOSE("DalvetiaHipServAgentAdapter::GetBeaconRawBroadcast()");
-
-            // Four is only the starting capacity, not a limit.
-            List<NASDetectionInformation> nasList = new List<NASDetectionInformation>(4);
-
-            string nasInfo = GetMessageResponse(string.Format("{0}", CMD_GET_BROADCAST));
-
-            // A "timeout" reply is not in this list. It goes on to be parsed as a broadcast line
-            // and is then filtered by the distribution check.
-            if (string.IsNullOrEmpty(nasInfo) ||
-                string.Compare(nasInfo, "unknown request", true) == 0 ||
-                string.Compare(nasInfo, "empty", true) == 0)
+            try
             {
-                DBG.INFO("Null, empty answer or unknown request. Igonoring.");
-                
-                // The signal must be released on this early return as well.
-                mre.Set();
-                return nasList;
-            }
+                DBG.VERBOSE("DalvetiaHipServAgentAdapter::GetBeaconRawBroadcast()");
 
-            // Each '\r'-separated line is one beacon. Lines whose distribution does not contain
-            // "dalvetia" are dropped.
-            string[] nasBeaconResults = nasInfo.Split(new char[] { '\r' }, StringSplitOptions.RemoveEmptyEntries);
-            foreach (string nasInformation in nasBeaconResults)
-            {
-                NASDetectionInformation detectionInfo = new NASDetectionInformation();                    
-                detectionInfo = NasUtilities.ParseBroadcastMessage(nasInformation);
-                
-                if (!IsDalvetiaNas(detectionInfo))
+                // Four is only the starting capacity, not a limit.
+                List<NASDetectionInformation> nasList = new List<NASDetectionInformation>(4);
+
+                string nasInfo = GetMessageResponse(string.Format("{0}", CMD_GET_BROADCAST));
+
+                // A "timeout" reply is not in this list. It goes on to be parsed as a broadcast line
+                // and is then filtered by the distribution check.
+                if (string.IsNullOrEmpty(nasInfo) ||
+                    string.Compare(nasInfo, "unknown request", true) == 0 ||
+                    string.Compare(nasInfo, "empty", true) == 0)
                 {
-                    DBG.INFO("Not Dalvetia drive. Ignoring.");
-                    continue;
+                    DBG.INFO("Null, empty answer or unknown request. Igonoring.");
+                
+                    return nasList;
                 }
 
-                nasList.Add(detectionInfo);
+                // Each '\r'-separated line is one beacon. Lines whose distribution does not contain
+                // "dalvetia" are dropped.
+                string[] nasBeaconResults = nasInfo.Split(new char[] { '\r' }, StringSplitOptions.RemoveEmptyEntries);
+                foreach (string nasInformation in nasBeaconResults)
+                {
+                    NASDetectionInformation detectionInfo = new NASDetectionInformation();                    
+                    detectionInfo = NasUtilities.ParseBroadcastMessage(nasInformation);
+                
+                    if (!IsDalvetiaNas(detectionInfo))
+                    {
+                        DBG.INFO("Not Dalvetia drive. Ignoring.");
+                        continue;
+                    }
+
+                    nasList.Add(detectionInfo);
+                }
+
+                return nasList;
             }
-
-            mre.Set();
-
-            return nasList;
+            finally
+            {
+                mre.Set();
+            }
         }
 
         public StringDictionary GetMappedDrives()
@@ -438,31 +471,30 @@ namespace Gartelix.Dashboard.HelperAgentAdapter
                 mre.Reset();
             }
 
-            DBG.INFO("GetMappedDrives() - " + string.Format("{0}",
-                                CMD_GET_MAPPED_DRIVES));
+            try
+            {
+                DBG.INFO("GetMappedDrives() - " + string.Format("{0}",
+                                    CMD_GET_MAPPED_DRIVES));
 
-            string answer = GetMessageResponse(string.Format("{0}",
-                                CMD_GET_MAPPED_DRIVES));
+                string answer = GetMessageResponse(string.Format("{0}",
+                                    CMD_GET_MAPPED_DRIVES));
 
-            DBG.INFO("DalvetiaHipServAgentAdapter::GetMappedDrives returns respond message " + answer);
+                DBG.INFO("DalvetiaHipServAgentAdapter::GetMappedDrives returns respond message " + answer);
 
-            StringDictionary driveList = ExtractMappedDrives(answer);
-            mre.Set();
-            return driveList;
+                StringDictionary driveList = ExtractMappedDrives(answer);
+                return driveList;
+            }
+            finally
+            {
+                mre.Set();
+            }
         }
 
         public void Abort()
         {
-            lock (syncLock)
-            {
-                mre.WaitOne();
-                mre.Reset();
-            }
-
-            // Sent without waiting for or reading any reply.
+            // Sent at once, without waiting for the signal that a running command holds, and
+            // without reading any reply.
             SendMessage(string.Format("{0}", CMD_ABORT));
-
-            mre.Set();
         }
     }
 }
