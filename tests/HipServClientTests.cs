@@ -148,7 +148,7 @@ namespace Gartelix.Tests
             WebRequest.DefaultWebProxy = new WebProxy("http://" + address);
             try
             {
-                client.RegisterDalvetiaProduct(new Dictionary<string, string> { { "serial", "SN42" }, { "email", "me@example.com" } });
+                client.RegisterDalvetiaProduct(new Dictionary<string, string> { { "serial", "SN42" }, { "email", "me@example.com" }, { "name", "Jane & Joe=1+1 50%" } });
                 HipServConfigException error = Assert.Throws<HipServConfigException>(
                     () => client.RegisterDalvetiaProduct(new Dictionary<string, string> { { "serial", "SN42" }, { "email", "" } }));
                 Assert.Equal("Missing value: email", error.Message);
@@ -160,7 +160,7 @@ namespace Gartelix.Tests
             Thread.Sleep(200);
             lock (output)
             {
-                Assert.Contains("registered: email=me@example.com&serial=SN42", output);
+                Assert.Contains("registered: email=me@example.com&name=Jane & Joe=1+1 50%&serial=SN42", output);
             }
         }
 

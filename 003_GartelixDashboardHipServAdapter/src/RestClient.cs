@@ -37,10 +37,11 @@ namespace Gartelix.Dashboard.HipServAdapter
                 int counter = 0;
                 foreach(KeyValuePair<string,string> kvp in parameters)
                 {
-                    sbParams.Append(kvp.Key);
+                    sbParams.Append(WebUtility.UrlEncode(kvp.Key));
                     sbParams.Append("=");
-                    sbParams.Append(kvp.Value);
-                    // Writes the separator after every pair except the last, so "a=1&b=2" has no
+                    sbParams.Append(WebUtility.UrlEncode(kvp.Value));
+                    // Names and values are form-encoded, so "a b&c" is sent as "a+b%26c". The
+                    // separator goes after every pair except the last, so "a=1&b=2" has no
                     // trailing "&". An empty dictionary yields an empty body, which is sent with
                     // ContentLength 0.
                     if (counter != parameters.Count - 1)
@@ -63,8 +64,8 @@ namespace Gartelix.Dashboard.HipServAdapter
 
                 //convert the parameters to a byte array
                 byte[] bytesXmlContent = System.Text.Encoding.UTF8.GetBytes(sbParams.ToString());
-                // This is the UTF-8 byte count, not the character count, and it must be set before
-                // GetRequestStream is called. For example, "é=1" is 3 characters but 4 bytes.
+                // This is the byte count of the encoded body, and it must be set before
+                // GetRequestStream is called.
                 httpWebRequest.ContentLength = bytesXmlContent.Length;
 
                 //Write the byte array to the write stream

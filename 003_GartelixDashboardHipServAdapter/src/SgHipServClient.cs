@@ -336,7 +336,7 @@ namespace Gartelix.Dashboard.HipServAdapter
             response.HttpStatusCode = HttpStatusCode.MultipleChoices;
             response.Response = string.Empty;
 
-            for (int retryCount = 1; retryCount < MAX_RETRY_COUNT; ++retryCount)
+            for (int retryCount = 1; retryCount <= MAX_RETRY_COUNT; ++retryCount)
             {                
                 try
                 {
@@ -346,6 +346,8 @@ namespace Gartelix.Dashboard.HipServAdapter
                 catch (WebException wex)
                 {
                     DBG.ERROR(string.Format("SgHipServClient::GetDriveSpace() - RETRY #{0} because: {1} {2}", retryCount.ToString(), wex.Message, wex.StackTrace));
+                    if (retryCount == MAX_RETRY_COUNT)
+                        throw;
                 }
             }
 
