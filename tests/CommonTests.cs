@@ -28,11 +28,13 @@ namespace Gartelix.Tests
         [Fact]
         public void ArgumentsParserReadsEveryForm()
         {
-            ArgumentsParser args = new ArgumentsParser(new[] { "-a", "v", "/b:\"x y\"", "--c=d", "--flag" });
+            ArgumentsParser args = new ArgumentsParser(new[] { "-a", "v", "/b:\"x y\"", "--c=d", "--flag", "-drive", @"C:\data", "-url", "http://host/?x=1" });
             Assert.Equal("v", args["a"]);
             Assert.Equal("x y", args["B"]);
             Assert.Equal("d", args["c"]);
             Assert.Equal("true", args["flag"]);
+            Assert.Equal(@"C:\data", args["drive"]);
+            Assert.Equal("http://host/?x=1", args["url"]);
             Assert.Null(args["missing"]);
 
             var parsed = ArgumentsParser.Parse(new[] { "--job", "x", "--SILENT" });
@@ -144,6 +146,16 @@ namespace Gartelix.Tests
 
             Assert.EndsWith(Path.Combine("AB12", "AB12.xml"), config.PathToInstanceSettings("ab12"));
             Assert.Contains(@"GartelixTests\Test Dashboard\jane@example.com\instances", config.InstanceDir);
+            config.PrimaryEmail = "john@example.com";
+            Assert.Equal("john", config.GDocsUserName);
+
+            using (RegistryKey key = Registry.CurrentUser.CreateSubKey(RegistryBase))
+            {
+                key.SetValue("PrivateShare", "True");
+            }
+            Assert.True(config.PrivateShare);
+            config.PrivateShare = false;
+            Assert.False(config.PrivateShare);
             config.PrimaryEmail = "";
         }
 
@@ -197,6 +209,12 @@ namespace Gartelix.Tests
             Assert.Contains("ERROR: broken", text);
             Assert.Contains("VERBOSE: detail", text);
             Directory.Delete(folder, true);
+
+            string plain = "gartelix-log-" + Guid.NewGuid().ToString("N");
+            new RollingTextWriterTraceListener(plain).Close();
+            Assert.True(File.Exists(RollingTextWriterTraceListener.CurrentLogFileName(plain, DateTime.Today)));
+            File.Delete(RollingTextWriterTraceListener.CurrentLogFileName(plain, DateTime.Today));
+            File.Delete(plain);
         }
 
         [Fact]

@@ -30,8 +30,9 @@ namespace Gartelix.Common
             foreach (string Txt in Args)
             {
                 // Look for new parameters (-,/ or --) and a
-                // possible enclosed value (=,:)
-                Parts = Spliter.Split(Txt, 3);
+                // possible enclosed value (=,:). A token without that prefix is a value, even
+                // when it holds ':' or '=', as in C:\data or http://host/?a=b.
+                Parts = (Txt.StartsWith("-") || Txt.StartsWith("/")) ? Spliter.Split(Txt, 3) : new string[] { Txt };
 
                 switch (Parts.Length)
                 {

@@ -370,7 +370,7 @@ namespace Gartelix.Common
 
         public string PathToConfig(string fileName)
         {
-            if (fileName != null)
+            if (fileName != null && mApplicationDir != null)
             {
                 return Path.Combine(mApplicationDir, fileName);
             }
@@ -968,12 +968,9 @@ namespace Gartelix.Common
                 {
                 }
 
-                // Clearing the email also clears the cached user name. Changing it to another
-                // non-empty address keeps the old cached name.
-                if (string.IsNullOrEmpty(primaryEmail))
-                {
-                    _primaryUserName = string.Empty;
-                }
+                // Any change of the email clears the cached user name, so GDocsUserName is
+                // recomputed from the new address.
+                _primaryUserName = string.Empty;
             }
 
         }
@@ -982,8 +979,8 @@ namespace Gartelix.Common
         {
             get
             {
-                // As with EmailVerify, a true cache is never re-read, and the setter changes only
-                // memory.
+                // As with EmailVerify, a true cache is never re-read, and the setter also writes
+                // the registry.
                 if (!mPrivateShare)
                 {
                     string privateShare = string.Empty;
@@ -1018,6 +1015,21 @@ namespace Gartelix.Common
             }
             set
             {
+                try
+                {
+                    using (RegistryKey key = Registry.CurrentUser.OpenSubKey(ConfigurationManager.AppSettings["Gartelix.RegistryBase"], true))
+                    {
+                        if (key != null)
+                        {
+                            key.SetValue("PrivateShare", value.ToString());
+                            key.Close();
+                        }
+                    }
+                }
+                catch (Exception)
+                {
+                }
+
                 mPrivateShare  = value;
             }
         }

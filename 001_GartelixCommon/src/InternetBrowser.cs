@@ -74,7 +74,7 @@ namespace Gartelix.Common
                 // The value is lowercased so the ".exe" search matches any case. Example:
                 // "c:\x\b.exe" -- "%1" becomes c:\x\b.exe -- %1, then is cut after the last ".exe"
                 // to c:\x\b.exe.
-                if (!browser.EndsWith("exe"))
+                if (!browser.EndsWith("exe") && browser.Contains(".exe"))
                 {
                     //get rid of everything after the ".exe"
                     browser = browser.Substring(0, browser.LastIndexOf(".exe") + 4);

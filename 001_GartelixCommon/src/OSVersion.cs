@@ -40,8 +40,8 @@ namespace Gartelix.Common
             if (Environment.OSVersion.Platform == PlatformID.Win32NT)
             {
                 Version v = Environment.OSVersion.Version;
-                // Both parts must hold, so 6.1 and 6.3 pass here.
-                if (v.Major >= 6 && v.Minor >= 1)
+                // 6.1 and later, 10.0 among them, pass here.
+                if ((v.Major == 6 && v.Minor >= 1) || v.Major > 6)
                 {
                     //Win7 next .. whatever
                     ret = true;
@@ -86,7 +86,7 @@ namespace Gartelix.Common
             if (Environment.OSVersion.Platform == PlatformID.Win32NT)
             {
                 Version v = Environment.OSVersion.Version;
-                if (v.Major >= 6 && v.Minor >= 1)
+                if ((v.Major == 6 && v.Minor >= 1) || v.Major > 6)
                 {
                     //Win7 next .. whatever
                     ret = true;
@@ -144,7 +144,7 @@ namespace Gartelix.Common
                             }
                     break;
                 case PlatformID.Win32NT:
-                    if (v.Major >= 6 && v.Minor >= 1)
+                    if ((v.Major == 6 && v.Minor >= 1) || v.Major > 6)
                     {
                         //Win7 next .. whatever
                         ret = OSType.Windows7;
@@ -169,13 +169,12 @@ namespace Gartelix.Common
                     else
                         if (v.Major == 5)
                         {
-                            // Version 5.2 sets nothing here and returns Unknown, even though
-                            // IsSupportedOS accepts it.
+                            // Version 5.2, which the 64-bit XP edition reports, is read as XP.
                             if (v.Minor == 0)
                             {
                                 ret = OSType.Windows2000;
                             }
-                            if (v.Minor == 1)
+                            if (v.Minor == 1 || v.Minor == 2)
                             {
                                 ret = OSType.WindowsXP;
                                 if (IntPtr.Size == 8)

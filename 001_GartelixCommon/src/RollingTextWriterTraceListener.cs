@@ -43,8 +43,8 @@ namespace Gartelix.Common
 
         private void CleanLogs()
         {
-            // Clean up the old log files
-            string[] fileList = Directory.GetFiles(Path.GetDirectoryName(mBaseName), "*.log");
+            // Clean up the old log files; a base name without a folder means the current one.
+            string[] fileList = Directory.GetFiles(Path.GetDirectoryName(Path.GetFullPath(mBaseName)), "*.log");
 
             foreach (string logFileName in fileList)
             {

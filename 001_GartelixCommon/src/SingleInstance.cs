@@ -129,7 +129,10 @@ namespace Gartelix.Common
 
         ~SingleInstance()
         {
-            Release();
+            // The finalizer thread never owns the mutex, so it only closes the handle; the system
+            // releases a mutex whose owning thread has ended.
+            if (_processSync != null)
+                _processSync.Close();
         }
 
         #endregion Constructors
@@ -224,7 +227,9 @@ namespace Gartelix.Common
         public void Dispose()
         {
             Release();
-            // Prevents the finalizer from calling Release again.
+            if (_processSync != null)
+                _processSync.Close();
+            // Prevents the finalizer from closing the handle again.
             GC.SuppressFinalize(this);
         }
 

@@ -157,8 +157,9 @@ namespace Gartelix.Common.CustomControls
 
         public void Dispose()
         {
-            _Items.Clear();
-            // After Dispose every member fails, because _Items is null.
+            if (_Items != null)
+                _Items.Clear();
+            // After Dispose every member but Dispose fails, because _Items is null.
             _Items = null;
             GC.Collect();
         }

@@ -68,8 +68,8 @@ namespace Gartelix.Common.Interop
         };
 
         /// <summary>
-        /// Line 75 overwrites the size chosen by bSmall, so the shell-size flag is always what gets
-        /// passed. The returned Icon wraps the handle without cloning or destroying it.
+        /// The shell-size flag is added to the size chosen by bSmall. The returned Icon is a clone,
+        /// and the shell's handle is destroyed.
         /// </summary>
         public static Icon GetIcon(string strPath, bool bSmall)
         {
@@ -80,12 +80,14 @@ namespace Gartelix.Common.Interop
                 flags = SHGFI.Icon | SHGFI.SmallIcon | SHGFI.UseFileAttributes;
             else
                 flags = SHGFI.Icon | SHGFI.LargeIcon | SHGFI.UseFileAttributes;
-            flags = SHGFI.Icon | SHGFI.ShellIconSize | SHGFI.UseFileAttributes;
+            flags |= SHGFI.ShellIconSize;
 
             // The attribute value 256 is passed as-is. With UseFileAttributes set, the path only
             // has to name a type, not an existing file.
             SHGetFileInfo(strPath, 256, out info, (uint)cbFileInfo, flags);
-            return Icon.FromHandle(info.hIcon);
+            Icon icon = (Icon)Icon.FromHandle(info.hIcon).Clone();
+            User32.DestroyIcon(info.hIcon);
+            return icon;
         }
 
         /// <summary>
