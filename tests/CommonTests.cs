@@ -212,8 +212,9 @@ namespace Gartelix.Tests
 
             string plain = "gartelix-log-" + Guid.NewGuid().ToString("N");
             new RollingTextWriterTraceListener(plain).Close();
-            Assert.True(File.Exists(RollingTextWriterTraceListener.CurrentLogFileName(plain, DateTime.Today)));
-            File.Delete(RollingTextWriterTraceListener.CurrentLogFileName(plain, DateTime.Today));
+            string plainLog = RollingTextWriterTraceListener.CurrentLogFileName(plain, DateTime.Today);
+            Assert.True(File.Exists(plainLog));
+            File.Delete(plainLog);
             File.Delete(plain);
         }
 
