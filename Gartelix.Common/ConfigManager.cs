@@ -326,12 +326,12 @@ namespace Gartelix.Common
                         if (key != null)
                         {
                             
-                            string productKey1 = (string)key.GetValue("UpgradeKey");
+                            string upgradeKey = (string)key.GetValue("UpgradeKey");
                             // A missing UpgradeKey keeps the empty-string default.
-                            if (productKey1 != null)
+                            if (upgradeKey != null)
                             {
                                 //If the support enable/disable Product upgrade then use that value. 
-                                mUpgradeKey = productKey1;
+                                mUpgradeKey = upgradeKey;
                             }                            
                             key.Close();
                         }
@@ -849,7 +849,7 @@ namespace Gartelix.Common
                 }
                 catch (Exception e)
                 {
-                    DBG.ERROR("ConfigManager::get_AutoDisplayUI() - " + e.Message + e.StackTrace);
+                    DBG.ERROR("ConfigManager::get_ToastTime() - " + e.Message + e.StackTrace);
                 }
 
                 return mToastTime;
@@ -871,7 +871,7 @@ namespace Gartelix.Common
                 }
                 catch (Exception e)
                 {
-                    DBG.ERROR("ConfigManager::set_AutoDisplayUI() - " + e.Message + e.StackTrace);
+                    DBG.ERROR("ConfigManager::set_ToastTime() - " + e.Message + e.StackTrace);
                 }
             }
         }
@@ -1193,40 +1193,39 @@ namespace Gartelix.Common
         }
         /// <summary>
         /// Removes every " - &lt;status&gt;" suffix this class appends, so that only one status
-        /// suffix is ever present at a time. The local names do not match the statuses they hold,
-        /// so go by the enum member each one is given.
+        /// suffix is ever present at a time.
         /// </summary>
         private void ResetExistingStatus()
         {
             string svrstatus = mServer_Status;
 
-            string connectedStatus = ServerStatus.Disconnected.ToString();
-            string errStatus = ServerStatus.Delayed.ToString();
-            string resumeStatus = ServerStatus.Resuming.ToString();
-            string delayStatus = ServerStatus.Connecting.ToString();
-            string revokeStatus = ServerStatus.Maintenance.ToString();
+            string disconnectedStatus = ServerStatus.Disconnected.ToString();
+            string delayedStatus = ServerStatus.Delayed.ToString();
+            string resumingStatus = ServerStatus.Resuming.ToString();
+            string connectingStatus = ServerStatus.Connecting.ToString();
+            string maintenanceStatus = ServerStatus.Maintenance.ToString();
                 
                     // Clear the status of other reasons....
-                    if (svrstatus.Contains(connectedStatus))
+                    if (svrstatus.Contains(disconnectedStatus))
                     {
-                            svrstatus = svrstatus.Replace(" - " + connectedStatus, "");
+                            svrstatus = svrstatus.Replace(" - " + disconnectedStatus, "");
 
                     }
-                    if (svrstatus.Contains(errStatus))
+                    if (svrstatus.Contains(delayedStatus))
                     {
-                            svrstatus = svrstatus.Replace(" - " + errStatus, "");
+                            svrstatus = svrstatus.Replace(" - " + delayedStatus, "");
                     }
-                    if (svrstatus.Contains(resumeStatus))
+                    if (svrstatus.Contains(resumingStatus))
                     {
-                            svrstatus = svrstatus.Replace(" - " + resumeStatus, "");
+                            svrstatus = svrstatus.Replace(" - " + resumingStatus, "");
                     }
-                    if (svrstatus.Contains(delayStatus))
+                    if (svrstatus.Contains(connectingStatus))
                     {
-                            svrstatus = svrstatus.Replace(" - " + delayStatus, "");
+                            svrstatus = svrstatus.Replace(" - " + connectingStatus, "");
                     }
-                    if (svrstatus.Contains(revokeStatus))
+                    if (svrstatus.Contains(maintenanceStatus))
                     {
-                            svrstatus = svrstatus.Replace(" - " + revokeStatus, "");
+                            svrstatus = svrstatus.Replace(" - " + maintenanceStatus, "");
                     }
                     mServer_Status = svrstatus;
                 }

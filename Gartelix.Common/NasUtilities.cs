@@ -54,11 +54,11 @@ public class NasUtilities
             nasDetectionInfo.HostName = matches[0].Value;
             nasDetectionInfo.CPUType = matches[1].Value;
             nasDetectionInfo.Distribution = matches[2].Value;
-            short temp = 0;
+            short status = 0;
             // A status that is not a number, or that falls outside the short range, leaves Status
             // at 0.
-            short.TryParse(matches[3].Value, out temp);
-            nasDetectionInfo.Status = temp;
+            short.TryParse(matches[3].Value, out status);
+            nasDetectionInfo.Status = status;
         }
 
         return nasDetectionInfo;

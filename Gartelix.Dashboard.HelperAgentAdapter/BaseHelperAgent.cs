@@ -39,7 +39,7 @@ namespace Gartelix.Dashboard.HelperAgentAdapter
         /// Static, so one signal is shared by every agent in the process. It starts signaled so the
         /// first command can run without waiting.
         /// </summary>
-        protected static ManualResetEvent mre = new ManualResetEvent(true);
+        protected static ManualResetEvent mCommandSignal = new ManualResetEvent(true);
         #endregion
 
         #region Constructors

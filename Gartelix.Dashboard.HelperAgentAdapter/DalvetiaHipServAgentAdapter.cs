@@ -243,8 +243,8 @@ namespace Gartelix.Dashboard.HelperAgentAdapter
             // included, or all later commands on any agent would block forever.
             lock (syncLock)
             {
-                mre.WaitOne();
-                mre.Reset();
+                mCommandSignal.WaitOne();
+                mCommandSignal.Reset();
             }
 
             try
@@ -272,7 +272,7 @@ namespace Gartelix.Dashboard.HelperAgentAdapter
             }
             finally
             {
-                mre.Set();
+                mCommandSignal.Set();
             }
         }
 
@@ -280,8 +280,8 @@ namespace Gartelix.Dashboard.HelperAgentAdapter
         {
             lock (syncLock)
             {
-                mre.WaitOne();
-                mre.Reset();
+                mCommandSignal.WaitOne();
+                mCommandSignal.Reset();
             }
 
             try
@@ -301,7 +301,7 @@ namespace Gartelix.Dashboard.HelperAgentAdapter
             }
             finally
             {
-                mre.Set();
+                mCommandSignal.Set();
             }
         }
 
@@ -309,8 +309,8 @@ namespace Gartelix.Dashboard.HelperAgentAdapter
         {
             lock (syncLock)
             {
-                mre.WaitOne();
-                mre.Reset();
+                mCommandSignal.WaitOne();
+                mCommandSignal.Reset();
             }
 
             try
@@ -334,7 +334,7 @@ namespace Gartelix.Dashboard.HelperAgentAdapter
             }
             finally
             {
-                mre.Set();
+                mCommandSignal.Set();
             }
         }
 
@@ -342,8 +342,8 @@ namespace Gartelix.Dashboard.HelperAgentAdapter
         {
             lock (syncLock)
             {
-                mre.WaitOne();
-                mre.Reset();
+                mCommandSignal.WaitOne();
+                mCommandSignal.Reset();
             }
 
             try
@@ -369,7 +369,7 @@ namespace Gartelix.Dashboard.HelperAgentAdapter
             }
             finally
             {
-                mre.Set();
+                mCommandSignal.Set();
             }
         }
 
@@ -377,8 +377,8 @@ namespace Gartelix.Dashboard.HelperAgentAdapter
         {
             lock (syncLock)
             {
-                mre.WaitOne();
-                mre.Reset();
+                mCommandSignal.WaitOne();
+                mCommandSignal.Reset();
             }
 
             try
@@ -402,7 +402,7 @@ namespace Gartelix.Dashboard.HelperAgentAdapter
             }
             finally
             {
-                mre.Set();
+                mCommandSignal.Set();
             }
         }
 
@@ -414,8 +414,8 @@ namespace Gartelix.Dashboard.HelperAgentAdapter
         {
             lock (syncLock)
             {
-                mre.WaitOne();
-                mre.Reset();
+                mCommandSignal.WaitOne();
+                mCommandSignal.Reset();
             }
 
             try
@@ -459,7 +459,7 @@ namespace Gartelix.Dashboard.HelperAgentAdapter
             }
             finally
             {
-                mre.Set();
+                mCommandSignal.Set();
             }
         }
 
@@ -467,8 +467,8 @@ namespace Gartelix.Dashboard.HelperAgentAdapter
         {
             lock (syncLock)
             {
-                mre.WaitOne();
-                mre.Reset();
+                mCommandSignal.WaitOne();
+                mCommandSignal.Reset();
             }
 
             try
@@ -486,7 +486,7 @@ namespace Gartelix.Dashboard.HelperAgentAdapter
             }
             finally
             {
-                mre.Set();
+                mCommandSignal.Set();
             }
         }
 

@@ -12,7 +12,7 @@ namespace Gartelix.Dashboard.NasListener
     {
         #region members
 
-        private IHipServAgentAdapter mHipServAgetAdapter = null;
+        private IHipServAgentAdapter mHipServAgentAdapter = null;
         private BackgroundWorker mDetectWorker;
         private List<NASDetectionInformation> mDetectedNases;
         private bool mContinuousDetection = false;
@@ -26,7 +26,7 @@ namespace Gartelix.Dashboard.NasListener
 
         public DalvetiaNasDetectorAgent(IHipServAgentAdapter agent)
         {
-            mHipServAgetAdapter = agent;
+            mHipServAgentAdapter = agent;
             
             // init background worker
             mDetectWorker = new BackgroundWorker();
@@ -102,26 +102,26 @@ namespace Gartelix.Dashboard.NasListener
             // one.
             mCancelDetection = false;
 
-            if (!mHipServAgetAdapter.IsRunning)
+            if (!mHipServAgentAdapter.IsRunning)
             {
-                mHipServAgetAdapter.Start();
+                mHipServAgentAdapter.Start();
             }
             // If the agent still is not running, or does not connect, DoWork returns with no
             // devices. Completion then reports TimedOut, not Stopped.
-            if (mHipServAgetAdapter.IsRunning)
+            if (mHipServAgentAdapter.IsRunning)
             {
                 // connect to Agent
-                if (!mHipServAgetAdapter.Connected) 
+                if (!mHipServAgentAdapter.Connected) 
                 {
-                    mHipServAgetAdapter.Connect();
+                    mHipServAgentAdapter.Connect();
                 }
-                if (mHipServAgetAdapter.Connected)
+                if (mHipServAgentAdapter.Connected)
                 {
                     // Leaves room for two check intervals inside the limit. With the defaults,
                     // 70000 - 2*5000 = 60000 ms of polling. A limit below twice the interval makes
                     // this zero or negative, so the loop stops after one pass.
-                    int maxIteration = maxTimeout - (2 * detectionGranularity);
-                    int currentIteration = 0;
+                    int maxPollingTime = maxTimeout - (2 * detectionGranularity);
+                    int pollingTime = 0;
 
                     // Throws if the argument is not a boxed bool. StartListening always passes
                     // one.
@@ -130,7 +130,7 @@ namespace Gartelix.Dashboard.NasListener
                     {
                         // The list is replaced on every pass. An empty result on the final pass
                         // therefore ends in TimedOut even if devices were seen earlier.
-                        mDetectedNases = mHipServAgetAdapter.GetBeaconRawBroadcast();
+                        mDetectedNases = mHipServAgentAdapter.GetBeaconRawBroadcast();
                         // On the first pass with firstTime false (no first-time wizard), found
                         // devices are ignored and the loop sleeps. Every later pass counts them.
                         if (mDetectedNases.Count > 0 && firstTime != false)
@@ -148,13 +148,13 @@ namespace Gartelix.Dashboard.NasListener
                                // reported once more as a final NasDetected.
                                mDetectWorker.ReportProgress(0);
                                Thread.Sleep(detectionGranularity);
-                               currentIteration += detectionGranularity; // if found, wait and try to detect more NASes
+                               pollingTime += detectionGranularity; // if found, wait and try to detect more NASes
                            }
                         }
                         else
                         {
                             Thread.Sleep(detectionGranularity);
-                            currentIteration += detectionGranularity;
+                            pollingTime += detectionGranularity;
                         }
                         firstTime = true; // bypass first time when asked to show first time wizard
                         // Cancellation is checked only after the sleep, so StopListening can take
@@ -165,7 +165,7 @@ namespace Gartelix.Dashboard.NasListener
                             return;
                         }
 
-                        if (currentIteration >= maxIteration)
+                        if (pollingTime >= maxPollingTime)
                         {
                             mCancelDetection = true;
                         }

@@ -12,9 +12,7 @@ namespace Gartelix.Common.CustomControls
 	{
         private Image _mSelectedImage;
         /// <summary>
-        /// Each image setter calls Invalidate so the new image shows on the next paint. Note that
-        /// the field names do not line up with the properties: NormalImage is stored in
-        /// _mHoverImage's neighbour _mNormalImage, and HoverImage in _mHoverImage.
+        /// Each image setter calls Invalidate so the new image shows on the next paint.
         /// </summary>
         public Image SelectedImage 
         {
