@@ -200,8 +200,7 @@ namespace Gartelix.Common
         {
             get
             {
-                string userDir = string.Format(@"{0}\{1}\{2}\", Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), CompanyName, ProductName);
-                return userDir;
+                return string.Format(@"{0}\{1}\{2}\", Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), CompanyName, ProductName);
             }
         }
 
@@ -471,8 +470,7 @@ namespace Gartelix.Common
 
         public Settings GetSettings(string settingsFileName)
         {
-            Settings settings = new Settings("", settingsFileName);
-            return settings;
+            return new Settings("", settingsFileName);
         }
 
         /// <summary>
@@ -570,15 +568,13 @@ namespace Gartelix.Common
             }
             set
             {
-                bool email = value;
-
                 try
                 {
                     using (RegistryKey key = Registry.CurrentUser.OpenSubKey(ConfigurationManager.AppSettings["Gartelix.RegistryBase"], true))
                     {
                         if (key != null)
                         {
-                            key.SetValue("EmailVerify", email.ToString());
+                            key.SetValue("EmailVerify", value.ToString());
                             key.Close();
                         }
                     }
@@ -588,7 +584,7 @@ namespace Gartelix.Common
                 }
 
                 // The cache is updated even if the registry write failed.
-                mEmailVerify = email;
+                mEmailVerify = value;
             }
         }
 
@@ -948,8 +944,6 @@ namespace Gartelix.Common
             }
             set
             {
-                string primaryEmail = value;
-
                 try
                 {
                     using (RegistryKey key = Registry.CurrentUser.OpenSubKey(ConfigurationManager.AppSettings["Gartelix.RegistryBase"], true))
@@ -958,8 +952,8 @@ namespace Gartelix.Common
                         {
                             // The cache changes only when the key opens, so a missing key leaves
                             // the old address in memory.
-                            mPrimaryEmail = primaryEmail;
-                            key.SetValue("PrimaryEmail", primaryEmail);
+                            mPrimaryEmail = value;
+                            key.SetValue("PrimaryEmail", value);
                             key.Close();
                         }
                     }
@@ -1056,7 +1050,7 @@ namespace Gartelix.Common
             {
                 // Read from app settings once, with a fallback name when unset or empty. It feeds
                 // every data path, so changing it moves user data.
-                if (mProductName == string.Empty || mProductName == "")
+                if (mProductName == string.Empty)
                 {
                     string productName = ConfigurationManager.AppSettings["ProductName"];
                     if (productName == null || productName == string.Empty)
@@ -1079,7 +1073,7 @@ namespace Gartelix.Common
         {
             get
             {
-                if (mCompanyName == string.Empty || mCompanyName == "")
+                if (mCompanyName == string.Empty)
                 {
                     string companyName = ConfigurationManager.AppSettings["CompanyName"];
                     if (companyName == null || companyName == string.Empty)
@@ -1132,8 +1126,7 @@ namespace Gartelix.Common
                     {
                             ResetExistingStatus();
 
-                            svrstatus = mServer_Status + " - " + ServerStatus.Disconnected.ToString();
-                            mServer_Status = svrstatus;
+                            mServer_Status += " - " + ServerStatus.Disconnected.ToString();
                     }
                     break;
                 case ServerStatus.Delayed:
@@ -1141,8 +1134,7 @@ namespace Gartelix.Common
                     {
                             ResetExistingStatus();
 
-                            svrstatus = mServer_Status + " - " + ServerStatus.Delayed.ToString();
-                            mServer_Status = svrstatus;
+                            mServer_Status += " - " + ServerStatus.Delayed.ToString();
                     }
                     break;
                 case ServerStatus.Resuming:
@@ -1150,8 +1142,7 @@ namespace Gartelix.Common
                     {
                             ResetExistingStatus();
 
-                            svrstatus = mServer_Status + " - " + ServerStatus.Resuming.ToString();
-                            mServer_Status = svrstatus;
+                            mServer_Status += " - " + ServerStatus.Resuming.ToString();
                     }
                     break;
                 case ServerStatus.Connecting:
@@ -1159,8 +1150,7 @@ namespace Gartelix.Common
                     {
                             ResetExistingStatus();
 
-                            svrstatus = mServer_Status + " - " + ServerStatus.Connecting.ToString();
-                            mServer_Status = svrstatus;
+                            mServer_Status += " - " + ServerStatus.Connecting.ToString();
                     }
                     break;
                 case ServerStatus.Maintenance:
@@ -1168,8 +1158,7 @@ namespace Gartelix.Common
                     {
                         ResetExistingStatus();
 
-                        svrstatus = mServer_Status + " - " + ServerStatus.Maintenance.ToString();
-                        mServer_Status = svrstatus;
+                        mServer_Status += " - " + ServerStatus.Maintenance.ToString();
                     }
                     break;
                 // Connected appends nothing; clearing the other suffixes is enough, because

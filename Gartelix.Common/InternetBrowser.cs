@@ -30,7 +30,7 @@ namespace Gartelix.Common
                     DBG.INFO("Default web browser reported as:" + browser);
                 }
                 Process proc = new Process();
-                proc.StartInfo.FileName = "" + browser;
+                proc.StartInfo.FileName = browser;
                 // With shell execute on, a bare name such as iexplore.exe can be found by the
                 // shell and not only through PATH.
                 proc.StartInfo.UseShellExecute = true;

@@ -19,8 +19,7 @@ public class NasUtilities
     /// </summary>
     public static NASDetectionInformation ParseBroadcastMessage(string stringData)
     {
-        NASDetectionInformation nasDetectionInfo;
-        nasDetectionInfo = new NASDetectionInformation();
+        NASDetectionInformation nasDetectionInfo = new NASDetectionInformation();
 
         string regexIP = @"\b(?:(?:25[0-5]|2[0-4][0-9]|[01]?[0-9][0-9]?)\.){3}(?:25[0-5]|2[0-4][0-9]|[01]?[0-9][0-9]?)\b";
 
@@ -124,7 +123,7 @@ public class NasUtilities
     /// </summary>
     public static bool GetLoginUser(out UserData userData)
     {
-        UserData _userData = new UserData("", "", false, false, "");
+        userData = new UserData("", "", false, false, "");
         string userName = string.Empty;
         string password = string.Empty;
         string isAdmin = string.Empty;
@@ -156,10 +155,8 @@ public class NasUtilities
             // The display name is left empty. The admin and family flags must be "True" or
             // "False", because bool.Parse here sits outside the try and a bad value throws to the
             // caller.
-            _userData = new UserData(userName, "", bool.Parse(isAdmin), bool.Parse(isFamily), password);
+            userData = new UserData(userName, "", bool.Parse(isAdmin), bool.Parse(isFamily), password);
         }
-
-        userData = _userData;
 
         return gotInfo;
     }

@@ -18,7 +18,7 @@ namespace Gartelix.Common
             {
                 // Bit 0 is A and bit 25 is Z, and bits 26 to 31 are ignored. For example 0xD (bits
                 // 0, 2, 3) gives "ACD", and 0 gives "".
-                if (((long)drives & (0x1 << i)) != 0)
+                if ((drives & (0x1 << i)) != 0)
                 {
                     letters += char.ConvertFromUtf32('A' + i);
                 }

@@ -48,7 +48,6 @@ namespace Gartelix.Common
             string mutexName = "Global\\" + _name + "_" + Environment.UserName;
             bool createAMutex = false;
 
-            bool unauthorizedAccess = false;
             _owned = false;
 
             /*
@@ -71,7 +70,6 @@ namespace Gartelix.Common
                 Trace.Write("Unauthorized access: " + ex.Message);
                 // Access denied is also treated as another copy running, and no mutex is created
                 // here.
-                unauthorizedAccess = true;
             }
 
             if (createAMutex)
@@ -167,7 +165,7 @@ namespace Gartelix.Common
                     {
                         IntPtr hWnd = process.MainWindowHandle;
 
-                        if (hWnd != (IntPtr)0)
+                        if (hWnd != IntPtr.Zero)
                         {
                             if (IsIconic(hWnd))
                             {

@@ -265,10 +265,9 @@ namespace Gartelix.Dashboard.HelperAgentAdapter
 
                 DBG.INFO("DalvetiaHipServAgentAdapter::MapDrives returns respond message " + answer);
 
-                HelperAgentResult result = ParseAnswer(answer);
                 // The signal is released only after parsing, so the next command cannot start until
                 // this reply has been consumed.
-                return result;
+                return ParseAnswer(answer);
             }
             finally
             {
@@ -296,8 +295,7 @@ namespace Gartelix.Dashboard.HelperAgentAdapter
 
                 DBG.INFO("DalvetiaHipServAgentAdapter::DisconnectDrives returns respond message " + answer);
 
-                HelperAgentResult result = ParseAnswer(answer);
-                return result;
+                return ParseAnswer(answer);
             }
             finally
             {
@@ -329,8 +327,7 @@ namespace Gartelix.Dashboard.HelperAgentAdapter
 
                 DBG.INFO("DalvetiaHipServAgentAdapter::OpenWebUI returns respond message " + answer);
 
-                HelperAgentResult result = ParseAnswer(answer);
-                return result;
+                return ParseAnswer(answer);
             }
             finally
             {
@@ -364,8 +361,7 @@ namespace Gartelix.Dashboard.HelperAgentAdapter
 
                 DBG.INFO("DalvetiaHipServAgentAdapter::OpenPreferences returns respond message " + answer);
 
-                HelperAgentResult result = ParseAnswer(answer);
-                return result;
+                return ParseAnswer(answer);
             }
             finally
             {
@@ -397,8 +393,7 @@ namespace Gartelix.Dashboard.HelperAgentAdapter
 
                 DBG.INFO("DalvetiaHipServAgentAdapter::BrowseFolders returns respond message " + answer);
 
-                HelperAgentResult result = ParseAnswer(answer);
-                return result;
+                return ParseAnswer(answer);
             }
             finally
             {
@@ -425,7 +420,7 @@ namespace Gartelix.Dashboard.HelperAgentAdapter
                 // Four is only the starting capacity, not a limit.
                 List<NASDetectionInformation> nasList = new List<NASDetectionInformation>(4);
 
-                string nasInfo = GetMessageResponse(string.Format("{0}", CMD_GET_BROADCAST));
+                string nasInfo = GetMessageResponse(CMD_GET_BROADCAST);
 
                 // A "timeout" reply is not in this list. It goes on to be parsed as a broadcast line
                 // and is then filtered by the distribution check.
@@ -443,8 +438,7 @@ namespace Gartelix.Dashboard.HelperAgentAdapter
                 string[] nasBeaconResults = nasInfo.Split(new char[] { '\r' }, StringSplitOptions.RemoveEmptyEntries);
                 foreach (string nasInformation in nasBeaconResults)
                 {
-                    NASDetectionInformation detectionInfo = new NASDetectionInformation();                    
-                    detectionInfo = NasUtilities.ParseBroadcastMessage(nasInformation);
+                    NASDetectionInformation detectionInfo = NasUtilities.ParseBroadcastMessage(nasInformation);
                 
                     if (!IsDalvetiaNas(detectionInfo))
                     {
@@ -473,16 +467,13 @@ namespace Gartelix.Dashboard.HelperAgentAdapter
 
             try
             {
-                DBG.INFO("GetMappedDrives() - " + string.Format("{0}",
-                                    CMD_GET_MAPPED_DRIVES));
+                DBG.INFO("GetMappedDrives() - " + CMD_GET_MAPPED_DRIVES);
 
-                string answer = GetMessageResponse(string.Format("{0}",
-                                    CMD_GET_MAPPED_DRIVES));
+                string answer = GetMessageResponse(CMD_GET_MAPPED_DRIVES);
 
                 DBG.INFO("DalvetiaHipServAgentAdapter::GetMappedDrives returns respond message " + answer);
 
-                StringDictionary driveList = ExtractMappedDrives(answer);
-                return driveList;
+                return ExtractMappedDrives(answer);
             }
             finally
             {
@@ -494,7 +485,7 @@ namespace Gartelix.Dashboard.HelperAgentAdapter
         {
             // Sent at once, without waiting for the signal that a running command holds, and
             // without reading any reply.
-            SendMessage(string.Format("{0}", CMD_ABORT));
+            SendMessage(CMD_ABORT);
         }
     }
 }

@@ -27,7 +27,7 @@ namespace Gartelix.Dashboard.HipServAdapter
         /// <summary>
         /// Default timeout in milli secs.
         /// </summary>
-        private new const int DEFAULT_TIMEOUT = 10000;
+        private const int DEFAULT_TIMEOUT = 10000;
 
         /// <summary>
         /// Backing store for the NAS IP address.
@@ -58,7 +58,7 @@ namespace Gartelix.Dashboard.HipServAdapter
         /// <returns>Product Key or null.</returns>
         public string GetProductKey()
         {
-            DBG.INFO(string.Format("SgHipServClient::GetProductKey()"));
+            DBG.INFO("SgHipServClient::GetProductKey()");
 
             string result = string.Empty;
             string url = string.Format(@"http://{0}/api/2.0/rest/server/config/prefs/Setup", mNasIpAdress);
@@ -66,8 +66,7 @@ namespace Gartelix.Dashboard.HipServAdapter
 
             if (response.HttpStatusCode == HttpStatusCode.OK)
             {
-                string xmlResponse = response.Response;
-                result = ParseProductKey(xmlResponse);
+                result = ParseProductKey(response.Response);
                 DBG.INFO(string.Format("Product Key: {0}", result));
                 return result;
             }
@@ -262,17 +261,14 @@ namespace Gartelix.Dashboard.HipServAdapter
         /// <returns>List of all NAS users.</returns>
         public List<UserData> GetAllUsers()
         {
-            DBG.INFO(string.Format("SgHipServClient::GetAllUsers()"));
+            DBG.INFO("SgHipServClient::GetAllUsers()");
 
-            List<UserData> users = null;
             string url = string.Format("http://{0}/api/2.0/rest/accounts/users", mNasIpAdress);
             HipServRequestResponse response = HttpGet(url);
 
             if (response.HttpStatusCode == HttpStatusCode.OK)
             {
-                string xmlResponse = response.Response;
-                users = ParseUsers(xmlResponse);                
-                return users;
+                return ParseUsers(response.Response);
             }
             else if (response.HttpStatusCode == HttpStatusCode.BadRequest)
             {
@@ -295,17 +291,14 @@ namespace Gartelix.Dashboard.HipServAdapter
         /// <returns>Serial Number.</returns>
         public string GetSerialNumber()
         {
-            DBG.INFO(string.Format("SgHipServClient::GetSerialNumber()"));
+            DBG.INFO("SgHipServClient::GetSerialNumber()");
 
-            string result = string.Empty;
             string url = string.Format("http://{0}/api/2.0/rest/server/config/prefs/Dalvetia", mNasIpAdress);
             HipServRequestResponse response = HttpGet(url);
 
             if (response.HttpStatusCode == HttpStatusCode.OK)
             {
-                string xmlResponse = response.Response;
-                result = ParseSerialNumber(xmlResponse);
-                return result;
+                return ParseSerialNumber(response.Response);
             }
             else if (response.HttpStatusCode == HttpStatusCode.BadRequest)
             {
@@ -329,7 +322,7 @@ namespace Gartelix.Dashboard.HipServAdapter
         /// <param name="capacitySpace">Maximum space.</param>
         public void GetDriveSpace(out long freeSpace, out long capacitySpace)
         {
-            DBG.INFO(string.Format("SgHipServClient::GetDriveSpace()"));
+            DBG.INFO("SgHipServClient::GetDriveSpace()");
 
             string url = string.Format("http://{0}/api/2.0/rest/usb/devices", mNasIpAdress);
             HipServRequestResponse response = new HipServRequestResponse();
@@ -353,8 +346,7 @@ namespace Gartelix.Dashboard.HipServAdapter
 
             if (response.HttpStatusCode == HttpStatusCode.OK)
             {
-                string xmlResponse = response.Response;                
-                this.ParseDriveSpace(xmlResponse, out freeSpace, out capacitySpace);
+                ParseDriveSpace(response.Response, out freeSpace, out capacitySpace);
 
                 if (freeSpace < 0)
                 {
@@ -403,17 +395,14 @@ namespace Gartelix.Dashboard.HipServAdapter
         /// <returns>NAS drive name.</returns>
         public string GetNasName()
         {
-            DBG.INFO(string.Format("SgHipServClient::GetDriveName()"));
+            DBG.INFO("SgHipServClient::GetDriveName()");
 
-            string result = string.Empty;
             string url = string.Format("http://{0}/api/2.0/rest/server/config/prefs/Registration", mNasIpAdress);
             HipServRequestResponse response = HttpGet(url);
 
             if (response.HttpStatusCode == HttpStatusCode.OK)
             {
-                string xmlResponse = response.Response;
-                result = ParseDriveName(xmlResponse);
-                return result;
+                return ParseDriveName(response.Response);
             }
             else if (response.HttpStatusCode == HttpStatusCode.BadRequest)
             {
@@ -436,18 +425,14 @@ namespace Gartelix.Dashboard.HipServAdapter
         /// <returns>NAS portal server.</returns>
         public string GetPortalServer()
         {
-            string result = string.Empty;
-
-            DBG.INFO(string.Format("SgHipServClient::GetPortalServer()"));
+            DBG.INFO("SgHipServClient::GetPortalServer()");
 
             string url = string.Format("http://{0}/api/2.0/rest/server/config/branding", mNasIpAdress);
             HipServRequestResponse response = HttpGet(url);
 
             if (response.HttpStatusCode == HttpStatusCode.OK)
             {
-                string xmlResponse = response.Response;
-                result = ParsePortalServer(xmlResponse);
-                return result;
+                return ParsePortalServer(response.Response);
             }
             else if (response.HttpStatusCode == HttpStatusCode.BadRequest)
             {
@@ -472,15 +457,14 @@ namespace Gartelix.Dashboard.HipServAdapter
         {
             bool result = false;
 
-            DBG.INFO(string.Format("SgHipServClient::GetServerConfiguration()"));
+            DBG.INFO("SgHipServClient::GetServerConfiguration()");
 
             string url = string.Format("http://{0}/api/2.0/rest/server/config", mNasIpAdress);
             HipServRequestResponse response = HttpGet(url, DEFAULT_TIMEOUT);
 
             if (response.HttpStatusCode == HttpStatusCode.OK)
             {
-                string xmlResponse = response.Response;
-                result = ParseServerConfiguration(xmlResponse);                
+                result = ParseServerConfiguration(response.Response);
             }
             else if (response.HttpStatusCode == HttpStatusCode.BadRequest)
             {
@@ -509,16 +493,13 @@ namespace Gartelix.Dashboard.HipServAdapter
         {
             DBG.INFO("SgHipServClient::RequestSession(string, string)");
 
-            string result = string.Empty;
             string url = string.Format("http://{0}/api/2.0/rest/sessions", mNasIpAdress);            
             string xmlContent = string.Format("<session user=\"{0}\" password=\"{1}\"/>", SecurityElement.Escape(admin), SecurityElement.Escape(password));
             HipServRequestResponse response = HttpPost(url, xmlContent);
 
             if (response.HttpStatusCode == HttpStatusCode.OK)
             {
-                string xmlResponse = response.Response;
-                result = "HOMEBASEID=" + ParseSessionID(xmlResponse);                
-                return result;
+                return "HOMEBASEID=" + ParseSessionID(response.Response);
             }
             else if (response.HttpStatusCode == HttpStatusCode.BadRequest)
             {
@@ -542,7 +523,7 @@ namespace Gartelix.Dashboard.HipServAdapter
         /// <param name="sessionID">NAS session id.</param>
         public void AddUser(UserData user, string sessionID)
         {
-            DBG.INFO(string.Format("SgHipServClient::AddUser(UserData, string) "));
+            DBG.INFO("SgHipServClient::AddUser(UserData, string) ");
 
             string url = string.Format("http://{0}/api/2.0/rest/accounts/users", mNasIpAdress);
 

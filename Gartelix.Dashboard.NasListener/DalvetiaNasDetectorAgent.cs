@@ -133,7 +133,7 @@ namespace Gartelix.Dashboard.NasListener
                         mDetectedNases = mHipServAgentAdapter.GetBeaconRawBroadcast();
                         // On the first pass with firstTime false (no first-time wizard), found
                         // devices are ignored and the loop sleeps. Every later pass counts them.
-                        if (mDetectedNases.Count > 0 && firstTime != false)
+                        if (mDetectedNases.Count > 0 && firstTime)
                         {
                            if (!this.ContinuousDetection) 
                            {
@@ -208,7 +208,6 @@ namespace Gartelix.Dashboard.NasListener
             {
                 mDetectWorker.CancelAsync(); 
             }
-            return; 
         }
 
         // events to inform caller that something happened

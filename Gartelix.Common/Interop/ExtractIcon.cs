@@ -147,9 +147,6 @@ namespace Gartelix.Common.Interop
                 (uint)System.Runtime.InteropServices.Marshal.SizeOf(shfi),
                 flags);
 
-            // This result is discarded. Only the cloned icon below is kept.
-            Icon.FromHandle(shfi.hIcon);        // Load the icon from an HICON handle
-
             // Now clone the icon, so that it can be successfully stored in an ImageList
             Icon icon = (Icon)Icon.FromHandle(shfi.hIcon).Clone();
 
