@@ -86,7 +86,7 @@ public class NasUtilities
         }
         catch (Exception e)
         {
-            DBG.ERROR("NasUtilities::WizardComplete() - " + e.Message + e.StackTrace);
+            DBG.ERROR("NasUtilities::IsWizardComplete() - " + e.Message + e.StackTrace);
         }
         return isComplete;
     }

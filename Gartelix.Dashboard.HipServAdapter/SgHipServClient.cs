@@ -395,7 +395,7 @@ namespace Gartelix.Dashboard.HipServAdapter
         /// <returns>NAS drive name.</returns>
         public string GetNasName()
         {
-            DBG.INFO("SgHipServClient::GetDriveName()");
+            DBG.INFO("SgHipServClient::GetNasName()");
 
             string url = string.Format("http://{0}/api/2.0/rest/server/config/prefs/Registration", mNasIpAdress);
             HipServRequestResponse response = HttpGet(url);
@@ -543,7 +543,7 @@ namespace Gartelix.Dashboard.HipServAdapter
                 user.IsFamilly ? 1 : 0,
                 "***");
 
-            DBG.VERBOSE(string.Format("RestClient::HttpPut(string, string) URL: {0} xmlContent: {1}", url, xmlContentLogging));
+            DBG.VERBOSE(string.Format("RestClient::HttpPost(string, string, string) URL: {0} xmlContent: {1}", url, xmlContentLogging));
             HipServRequestResponse response = HttpPost(url, xmlContent, sessionID);
             if (response.HttpStatusCode == HttpStatusCode.BadRequest)
             {
@@ -564,7 +564,7 @@ namespace Gartelix.Dashboard.HipServAdapter
         {
             string url = @"http://www.register.example/nas/register.cgi/";
 
-            DBG.INFO(string.Format("SgHipServClient::RegisterProduct(Dictionary<string, string> parameters) - {0}", url));
+            DBG.INFO(string.Format("SgHipServClient::RegisterDalvetiaProduct(Dictionary<string, string> parameters) - {0}", url));
 
             HipServRequestResponse response = HttpPost(url, parameters);
             if (response.HttpStatusCode == HttpStatusCode.BadRequest)
