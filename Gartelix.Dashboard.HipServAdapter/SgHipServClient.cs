@@ -325,9 +325,9 @@ namespace Gartelix.Dashboard.HipServAdapter
             DBG.INFO("SgHipServClient::GetDriveSpace()");
 
             string url = string.Format("http://{0}/api/2.0/rest/usb/devices", mNasIpAdress);
+            // Each try either assigns the response and breaks, or fails; the last failure is
+            // rethrown, so the loop always leaves with a server reply.
             HipServRequestResponse response = new HipServRequestResponse();
-            response.HttpStatusCode = HttpStatusCode.MultipleChoices;
-            response.Response = string.Empty;
 
             for (int retryCount = 1; retryCount <= MAX_RETRY_COUNT; ++retryCount)
             {                
